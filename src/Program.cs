@@ -469,9 +469,9 @@ namespace cv_glue
                     XmlDocument doc = new XmlDocument();
                     doc.Load(plk);
 
-                    // GLUE, COFFIN and BRAVOTRA take their records from the file with index 0.
-                    // WELVAFEN reads every file in the folder.
-                    if (n == 0 || tpp == "WELVAFEN")
+                    // COFFIN and BRAVOTRA take their records from the file with index 0.
+                    // GLUE and WELVAFEN read every file in the folder.
+                    if (n == 0 || tpp == "WELVAFEN" || tpp == "GLUE")
                     {
                         if (tpp == "GLUE")
                         {
@@ -1368,7 +1368,7 @@ namespace cv_glue
             }
 
             // Printing goes to the default printer. Any printing failure is reported and skipped.
-            if (tpp == "GORAL" && zakr == "W")
+            if ((tpp == "GORAL" || tpp == "EPP") && "WC".Contains(zakr))
             {
                 Console.WriteLine("----------------------------------------------------------------");
                 Console.WriteLine("Wydruk listy na domyślnej drukarce");
@@ -2456,7 +2456,7 @@ namespace cv_glue
             else
             {
                 string tx = File.ReadAllText(plk);
-                tx = tx.Replace("E<", "z").Replace("E;", "Z");
+                tx = tx.Replace("ż", "z").Replace("Ż", "Z");
                 File.WriteAllText(plk, tx);
                 if (!IsValidXmlString(tx))
                 {
