@@ -50,8 +50,9 @@ namespace cv_glue.Tests
             using (Process p = Process.Start(psi))
             {
                 var blad = p.StandardError.ReadToEndAsync();
-                wyjscie = p.StandardOutput.ReadToEnd();
-                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(wyjscie); }
+                var wy = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(); }
+                wyjscie = wy.Result;
                 if (p.ExitCode != 0) { throw new Exception("kod " + p.ExitCode + ": " + wyjscie + blad.Result); }
             }
             return wyjscie;
