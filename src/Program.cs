@@ -1950,7 +1950,7 @@ namespace cv_glue
                 Console.WriteLine();
                 Console.WriteLine("- w tym paragony: " + sum_par_br.ToString() + ", w tym VAT: " + sum_par_vat.ToString());
                 Console.WriteLine("        faktury: " + sum_fpar_br.ToString() + ", w tym VAT: " + sum_fpar_vat.ToString());
-                Console.WriteLine("RAZEM: " + (sum_par_br + sum_fak_br).ToString() + ", w tym VAT: " + (sum_par_vat + sum_fak_vat + sum_fpar_vat).ToString());
+                Console.WriteLine("RAZEM: " + (sum_par_br + sum_fak_br + sum_fpar_br).ToString() + ", w tym VAT: " + (sum_par_vat + sum_fak_vat + sum_fpar_vat).ToString());
             }
 
             Console.WriteLine("----------------------------------------------------------------");
