@@ -113,28 +113,28 @@ namespace cv_glue
 
             // A missing key makes the settings indexer return null, so .Value throws. The catch
             // adds the default value and marks the file to be saved.
-            try { pth_src = cfg.AppSettings.Settings["pth_src"].Value.ToString().Trim(); }
+            try { pth_src = cfg.AppSettings.Settings["pth_src"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("pth_src", pth_src); to_save = true; }
 
-            try { pth_trg = cfg.AppSettings.Settings["pth_trg"].Value.ToString().Trim(); }
+            try { pth_trg = cfg.AppSettings.Settings["pth_trg"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("pth_trg", pth_trg); to_save = true; }
 
-            try { pth_temp = cfg.AppSettings.Settings["pth_temp"].Value.ToString().Trim(); }
+            try { pth_temp = cfg.AppSettings.Settings["pth_temp"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("pth_temp", pth_temp); to_save = true; }
 
-            try { rap_lista = cfg.AppSettings.Settings["rap_lista"].Value.ToString().Trim(); }
+            try { rap_lista = cfg.AppSettings.Settings["rap_lista"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("rap_lista", rap_lista); to_save = true; }
 
-            try { ftp_server = cfg.AppSettings.Settings["ftp_server"].Value.ToString().Trim(); }
+            try { ftp_server = cfg.AppSettings.Settings["ftp_server"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("ftp_server", ftp_server); to_save = true; }
 
-            try { ftp_user = cfg.AppSettings.Settings["ftp_user"].Value.ToString().Trim(); }
+            try { ftp_user = cfg.AppSettings.Settings["ftp_user"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("ftp_user", ftp_user); to_save = true; }
 
-            try { ftp_pass = cfg.AppSettings.Settings["ftp_pass"].Value.ToString().Trim(); }
+            try { ftp_pass = cfg.AppSettings.Settings["ftp_pass"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("ftp_pass", ftp_pass); to_save = true; }
 
-            try { ftp_folder = cfg.AppSettings.Settings["ftp_folder"].Value.ToString().Trim(); }
+            try { ftp_folder = cfg.AppSettings.Settings["ftp_folder"].Value.Trim(); }
             catch { cfg.AppSettings.Settings.Add("ftp_folder", ftp_folder); to_save = true; }
 
             if (to_save) { cfg.Save(); }
@@ -962,21 +962,21 @@ namespace cv_glue
                                 {
                                     // WELVAFEN has no short name, so the full name is used for
                                     // both nazwa and nazwa_1.
-                                    string naz_pel = only_pl(nd.Attributes["KONTR_NAZWA_PELNA"].Value.ToString());
+                                    string naz_pel = only_pl(nd.Attributes["KONTR_NAZWA_PELNA"].Value);
                                     string nazwa = naz_pel;
-                                    string typ_dok = nd.Attributes["TYP_DOK"].Value.ToString();
-                                    string miasto = only_pl(nd.Attributes["KONTR_MIEJSCOWOSC"].Value.ToString());
-                                    string adres = only_pl(nd.Attributes["KONTR_ADRES"].Value.ToString());
+                                    string typ_dok = nd.Attributes["TYP_DOK"].Value;
+                                    string miasto = only_pl(nd.Attributes["KONTR_MIEJSCOWOSC"].Value);
+                                    string adres = only_pl(nd.Attributes["KONTR_ADRES"].Value);
                                     string adres_2 = "";
-                                    string kod_p = only_pl(nd.Attributes["KONTR_KODPOCZ"].Value.ToString());
-                                    string nip = ktr_nip(nd.Attributes["KONTR_NIP"].Value.ToString());
+                                    string kod_p = only_pl(nd.Attributes["KONTR_KODPOCZ"].Value);
+                                    string nip = ktr_nip(nd.Attributes["KONTR_NIP"].Value);
                                     string ktr_kod = "0";
                                     if (nip.Length > 6) { ktr_kod = sright(nip, 6); }
                                     string fak_id = "0";
-                                    string nr_dok = nd.Attributes["NUMER_DOK"].Value.ToString();
-                                    string symbol_dz = nd.Attributes["SYMBOL_DZIENNIKA"].Value.ToString();
-                                    string dat_wys = nd.Attributes["DATA_DOK"].Value.ToString();
-                                    string dat_spr = nd.Attributes["DATA_KS"].Value.ToString();
+                                    string nr_dok = nd.Attributes["NUMER_DOK"].Value;
+                                    string symbol_dz = nd.Attributes["SYMBOL_DZIENNIKA"].Value;
+                                    string dat_wys = nd.Attributes["DATA_DOK"].Value;
+                                    string dat_spr = nd.Attributes["DATA_KS"].Value;
                                     if (dat_spr.Length == 0) { dat_spr = dat_wys; }
                                     string ro = "";
                                     string fp = "";
@@ -987,7 +987,7 @@ namespace cv_glue
                                     string kurs_tx = "1";
                                     // The due date is taken from the same attribute as the issue
                                     // date, so the day count here is always 0.
-                                    string termin_tx = nd.Attributes["DATA_DOK"].Value.ToString();
+                                    string termin_tx = nd.Attributes["DATA_DOK"].Value;
                                     if (termin_tx.Length == 0) { termin_tx = "0"; }
                                     else
                                     {
@@ -1036,10 +1036,10 @@ namespace cv_glue
                                                     XmlNodeList poz_lista = doc_poz.SelectNodes("/Root/POZYCJA");
                                                     foreach (XmlNode poz in poz_lista)
                                                     {
-                                                        string stawka = poz.Attributes["WARTOSC_STAWKI"].Value.ToString();
-                                                        string p_brutto_tx = poz.Attributes["KWOTA_BRUTTO"].Value.ToString();
-                                                        string p_vat_tx = poz.Attributes["KWOTA_VAT"].Value.ToString();
-                                                        string p_netto_tx = poz.Attributes["KWOTA_NETTO"].Value.ToString();
+                                                        string stawka = poz.Attributes["WARTOSC_STAWKI"].Value;
+                                                        string p_brutto_tx = poz.Attributes["KWOTA_BRUTTO"].Value;
+                                                        string p_vat_tx = poz.Attributes["KWOTA_VAT"].Value;
+                                                        string p_netto_tx = poz.Attributes["KWOTA_NETTO"].Value;
                                                         decimal p_netto = 0;
                                                         try { p_netto = Convert.ToDecimal(p_netto_tx); } catch { }
                                                         decimal p_vat = 0;
@@ -2638,7 +2638,7 @@ namespace cv_glue
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://" + ftpURL + "/" + ftpDirectory + "/" + FileName);
                 request.Credentials = new NetworkCredential(UserName, Password);
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
-                ftp_stream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
+                ftp_stream = request.GetResponse().GetResponseStream();
                 FileStream fs = new FileStream(LocalDirectory + "\\" + FileName, FileMode.Create);
                 int buf_len = 2048;
                 byte[] buf = new byte[buf_len];
@@ -2689,7 +2689,7 @@ namespace cv_glue
             }
             try
             {
-                ((FtpWebResponse)request.GetResponse()).Close();
+                request.GetResponse().Close();
             }
             catch { }
         }
@@ -2701,7 +2701,7 @@ namespace cv_glue
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://" + ftpURL + "/" + ftpDirectory + "/" + FileName);
                 request.Credentials = new NetworkCredential(UserName, Password);
                 request.Method = WebRequestMethods.Ftp.DeleteFile;
-                ((FtpWebResponse)request.GetResponse()).Close();
+                request.GetResponse().Close();
             }
             catch (Exception)
             {
@@ -2722,7 +2722,7 @@ namespace cv_glue
                 // RenameTo is relative to the server's own path handling. The target is
                 // ftpDirectoryProcessed/FileName.
                 request.RenameTo = ftpDirectoryProcessed + "/" + FileName;
-                ((FtpWebResponse)request.GetResponse()).Close();
+                request.GetResponse().Close();
             }
             catch (Exception)
             {
@@ -2742,7 +2742,7 @@ namespace cv_glue
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://" + ftpURL + "/" + ftpDirectory + "/" + FileName);
                 request.Credentials = new NetworkCredential(UserName, Password);
                 request.Method = WebRequestMethods.Ftp.GetFileSize;
-                ((FtpWebResponse)request.GetResponse()).Close();
+                request.GetResponse().Close();
             }
             catch (Exception)
             {
