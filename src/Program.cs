@@ -225,8 +225,7 @@ namespace cv_glue
                     else
                     if (plk_typ == "BRAVOTRA" && ile_plk == 1)
                         {
-                            string[] danz;
-                            danz = ask_bravotra_dats(pth[0]);
+                            string[] danz = ask_bravotra_dats(pth[0]);
                             Console.WriteLine("\nDaty dokumentów w pliku od dnia: " + danz[0] + " do dnia: " + danz[1]);
                             Console.WriteLine("Ilość dokumentów w pliku: " + danz[2]);
 
@@ -258,8 +257,7 @@ namespace cv_glue
 
                             for (int n = 0; n < ile_plk; n++)
                             {
-                            string[] danz;
-                            danz = ask_welvafen_dats(pth[n]);
+                            string[] danz = ask_welvafen_dats(pth[n]);
                             DateTime d1 = Convert.ToDateTime(danz[0]);
                             if (d1.Date < dmin.Date) { dmin = d1; }
                             if (d1.Date > dmax) { dmax = d1; }
@@ -859,7 +857,6 @@ namespace cv_glue
                                                 dr["brutto"] = zap_got;
                                                 dr["vat"] = 0;
                                                 dr["waluta"] = waluta;
-                                                kurs = Convert.ToDecimal(kurs_tx);
                                                 dr["kurs"] = kurs;
                                                 dr["netto_pln"] = zap_got_pln;
                                                 dr["brutto_pln"] = zap_got_pln;
@@ -888,7 +885,6 @@ namespace cv_glue
                                                 dr["brutto"] = zap_krt;
                                                 dr["vat"] = 0;
                                                 dr["waluta"] = waluta;
-                                                kurs = Convert.ToDecimal(kurs_tx);
                                                 dr["kurs"] = kurs;
                                                 dr["netto_pln"] = zap_krt_pln;
                                                 dr["brutto_pln"] = zap_krt_pln;
