@@ -204,11 +204,11 @@ namespace cv_glue
                 // Only one kind of source is processed per run: XML files first, then Excel, then
                 // EPP. The first file found decides the type for all of them.
                 string[] pth = Directory.GetFiles(pth_src, "*.xml", System.IO.SearchOption.TopDirectoryOnly);
-                bool is_XML = pth.Length > 0;
-                if (!is_XML) { pth = Directory.GetFiles(pth_src, "*.xls*", System.IO.SearchOption.TopDirectoryOnly); is_XML = pth.Length > 0; }
-                if (!is_XML) { pth = Directory.GetFiles(pth_src, "*.epp", System.IO.SearchOption.TopDirectoryOnly); is_XML = pth.Length > 0; }
+                bool jest_plk = pth.Length > 0;
+                if (!jest_plk) { pth = Directory.GetFiles(pth_src, "*.xls*", System.IO.SearchOption.TopDirectoryOnly); jest_plk = pth.Length > 0; }
+                if (!jest_plk) { pth = Directory.GetFiles(pth_src, "*.epp", System.IO.SearchOption.TopDirectoryOnly); jest_plk = pth.Length > 0; }
 
-                if (is_XML)
+                if (jest_plk)
                 {
                     plk_typ = ask_typ(pth[0]);
 
@@ -283,11 +283,11 @@ namespace cv_glue
                         Console.WriteLine(" - C - całość - dekrety sprzedaży i plik dla CV_JPK + wydruk listy faktur");
                         Console.Write("wybierz opcję: ");
                     }
-                    else { if (plk_typ == "BRAVOTRA" || plk_typ == "COFFIN" || plk_typ == "GORAL" || plk_typ == "EPP") { Console.WriteLine("\n\nFolder źródłowy powinien zawierać dokładnie jeden plik danych"); } is_XML = false; }
+                    else { if (plk_typ == "BRAVOTRA" || plk_typ == "COFFIN" || plk_typ == "GORAL" || plk_typ == "EPP") { Console.WriteLine("\n\nFolder źródłowy powinien zawierać dokładnie jeden plik danych"); } jest_plk = false; }
 
                     if (tryb == "MANUAL")
                     {
-                        if (is_XML)
+                        if (jest_plk)
                         {
                             var key = Console.ReadKey();
                             string key_ch = key.KeyChar.ToString().ToUpper();
@@ -322,11 +322,11 @@ namespace cv_glue
                     else
                     {
                         // AUTO mode always runs the full "C" scope without asking.
-                        if (is_XML) { gen_RAP(pth, plk_typ, "C"); }
+                        if (jest_plk) { gen_RAP(pth, plk_typ, "C"); }
                     }
                 }
 
-                if (!is_XML)
+                if (!jest_plk)
                 {
                     Console.WriteLine("\nNic nie robię, wciśnij ENTER...");
                     if (tryb == "MANUAL") { Console.ReadKey(); }
@@ -2654,11 +2654,11 @@ namespace cv_glue
         }
 
         /// <summary>
-        /// Here LocalDirectory is the full path of the file to send. Only its file name is used on
-        /// the server. The folder is normalised to end with "/" and is appended right after the
+        /// LocalFile is the full path of the file to send. On the server it takes the file name of
+        /// FileName. The folder is normalised to end with "/" and is appended right after the
         /// server, so it should begin with "/".
         /// </summary>
-        public static void FTP_UploadFile(string ftpURL, string UserName, string Password, string ftpDirectory, string FileName, string LocalDirectory)
+        public static void FTP_UploadFile(string ftpURL, string UserName, string Password, string ftpDirectory, string FileName, string LocalFile)
         {
             string plk_naz = Path.GetFileName(FileName);
             if (ftpDirectory.Length == 0) { ftpDirectory = "/"; }
@@ -2671,7 +2671,7 @@ namespace cv_glue
             request.UseBinary = true;
             request.KeepAlive = false;
 
-            using (FileStream fs = File.OpenRead(LocalDirectory))
+            using (FileStream fs = File.OpenRead(LocalFile))
             {
                 try
                 {
